@@ -567,6 +567,7 @@ namespace ExchangeServerWebPart
                                     myRunSpace.Open();
                                     powershell.Runspace = myRunSpace;
                                     ICollection<PSObject> results = powershell.Invoke();
+                                    isOperationSuccessfull = true;
                                 }
                                 catch (Exception ex)
                                 {
@@ -866,6 +867,7 @@ namespace ExchangeServerWebPart
                                     results = cmd.Invoke();
                                 }
                                 ExchangeServerHelper.LogSuccess("Contact added to the DL");
+                                isOperationSuccessfull = true;
                             }
                             else ExchangeServerHelper.LogError("Contact not added to the DL");
                             runspace.Close();
