@@ -26,7 +26,7 @@ namespace ExchangeServerWebPart
         private const string strLogType = "Application";
         private const string EXCHANGE_NAME = "mailserver01.example";
         private const string EXCHANGE_USERNAME = @"DOMAIN\ExchangeServiceAccount";
-        private const string EXCHANGE_PASSWORD = @"<EXCHANGE_PASSWORD>"; 
+        private static readonly string EXCHANGE_PASSWORD = ConfigurationManager.AppSettings["EXCHANGE_PASSWORD"] ?? "";
 
         public static string GetOrganizationalUnit()
         {
