@@ -402,7 +402,7 @@ namespace ExchangeServerWebPart
                                         if (member.Properties["DisplayName"].Value != null)
                                         {
                                             displayname = (string)member.Properties["DisplayName"].Value;
-                                            lastname = displayname.Substring(displayname.IndexOf("Inkomna e-brev"));
+                                            if (displayname.Contains("Inkomna e-brev")) lastname = displayname.Substring(displayname.IndexOf("Inkomna e-brev"));
                                             firstname = displayname.Replace("Inkomna e-brev", "");
                                         }
                                         if (member.Properties["OrganizationalUnit"].Value != null)

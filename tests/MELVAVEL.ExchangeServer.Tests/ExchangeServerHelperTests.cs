@@ -86,11 +86,11 @@ namespace MELVAVEL.ExchangeServer.Tests
         }
 
         [Fact]
-        public void WorkwithExchangeServer_Update_FailsWithoutInkomnaEbrevInTheDisplayName()
+        public void WorkwithExchangeServer_Update_TakesADisplayNameWithoutInkomnaEbrev()
         {
             ExchangeServerHelper.CreateContact("Rum Utan", "Rum Utan", null, "rumutan", ExchangeServerHelper.GetOrganizationalUnit());
-            Assert.False(ExchangeServerHelper.WorkwithExchangeServer("Rum Utan", "rumutan", "Update"));
-            Assert.True(ExchangeServerHelper.CheckIfContactEmailIsPresent("rumutan@corp.com"));
+            Assert.True(ExchangeServerHelper.WorkwithExchangeServer("Rum Utan", "rumutan", "Update"));
+            Assert.True(ExchangeServerHelper.WorkwithExchangeServer("Rum Utan", "rumutan", "Get"));
         }
 
         [Fact]
