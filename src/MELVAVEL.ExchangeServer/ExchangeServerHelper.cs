@@ -978,7 +978,7 @@ namespace ExchangeServerWebPart
                             if ((!(string.IsNullOrEmpty(samabetsrum)))
                                 || (!(string.IsNullOrEmpty(externalemail))))
                             {
-                                ExchangeServerHelper.CreateDLandMembers(samabetsrum, externalemail);
+                                isOperationSuccessfull = ExchangeServerHelper.CreateDLandMembers(samabetsrum, externalemail);
                             }
                         }
                     }

@@ -133,6 +133,9 @@ namespace MELVAVEL.ExchangeServer.Tests
             Assert.True(ExchangeServerHelper.UpdateDLandMembers("Rum Byt", "rumbytny", "rumbytgammal"));
             Assert.False(ExchangeServerHelper.CheckIfDistributionListExist("rumbytgammal"));
             Assert.True(ExchangeServerHelper.CheckIfDistributionListExist("rumbytny"));
+            //The new group's name is taken: the old group is gone, and no new one is made
+            ExchangeServerHelper.CreateDLandMembers("Rum Byt", "rumbytgammal");
+            Assert.False(ExchangeServerHelper.UpdateDLandMembers("Rum Byt", "rumbytny", "rumbytgammal"));
         }
 
         [Fact]
