@@ -100,11 +100,8 @@ namespace ExchangeServerWebPart
                 {
                     if (EXCHANGE_USERNAME.Length > 0 && EXCHANGE_PASSWORD.Length > 0)
                     {
-                        string pass = EXCHANGE_PASSWORD;
                         SecureString secure = new SecureString();
-
-                        char[] datatable = pass.ToCharArray();
-                        foreach (char c in datatable)
+                        foreach (char c in EXCHANGE_PASSWORD)
                         {
                             secure.AppendChar(c);
                         }
@@ -143,11 +140,8 @@ namespace ExchangeServerWebPart
             {
                 if (EXCHANGE_USERNAME.Length > 0 && EXCHANGE_PASSWORD.Length > 0)
                 {
-                    string pass = EXCHANGE_PASSWORD;
                     SecureString secure = new SecureString();
-
-                    char[] datatable = pass.ToCharArray();
-                    foreach (char c in datatable)
+                    foreach (char c in EXCHANGE_PASSWORD)
                     {
                         secure.AppendChar(c);
                     }
@@ -234,11 +228,8 @@ namespace ExchangeServerWebPart
                 {
                     if (EXCHANGE_USERNAME.Length > 0 && EXCHANGE_PASSWORD.Length > 0)
                     {
-                        string pass = EXCHANGE_PASSWORD;
                         SecureString secure = new SecureString();
-
-                        char[] datatable = pass.ToCharArray();
-                        foreach (char c in datatable)
+                        foreach (char c in EXCHANGE_PASSWORD)
                         {
                             secure.AppendChar(c);
                         }
@@ -617,11 +608,8 @@ namespace ExchangeServerWebPart
                 {
                     if (EXCHANGE_USERNAME.Length > 0 && EXCHANGE_PASSWORD.Length > 0)
                     {
-                        string pass = EXCHANGE_PASSWORD;
                         SecureString secure = new SecureString();
-
-                        char[] datatable = pass.ToCharArray();
-                        foreach (char c in datatable)
+                        foreach (char c in EXCHANGE_PASSWORD)
                         {
                             secure.AppendChar(c);
                         }
@@ -712,11 +700,8 @@ namespace ExchangeServerWebPart
                     {
                         if (EXCHANGE_USERNAME.Length > 0 && EXCHANGE_PASSWORD.Length > 0)
                         {
-                            string pass = EXCHANGE_PASSWORD;
                             SecureString secure = new SecureString();
-
-                            char[] datatable = pass.ToCharArray();
-                            foreach (char c in datatable)
+                            foreach (char c in EXCHANGE_PASSWORD)
                             {
                                 secure.AppendChar(c);
                             }
@@ -915,11 +900,8 @@ namespace ExchangeServerWebPart
                     //If both are NULL, do nothing
                     if (EXCHANGE_USERNAME.Length > 0 && EXCHANGE_PASSWORD.Length > 0)
                     {
-                        string pass = EXCHANGE_PASSWORD;
                         SecureString secure = new SecureString();
-
-                        char[] datatable = pass.ToCharArray();
-                        foreach (char c in datatable)
+                        foreach (char c in EXCHANGE_PASSWORD)
                         {
                             secure.AppendChar(c);
                         }
@@ -1007,11 +989,8 @@ namespace ExchangeServerWebPart
                 {
                     if (EXCHANGE_USERNAME.Length > 0 && EXCHANGE_PASSWORD.Length > 0)
                     {
-                        string pass = EXCHANGE_PASSWORD;
                         SecureString secure = new SecureString();
-
-                        char[] datatable = pass.ToCharArray();
-                        foreach (char c in datatable)
+                        foreach (char c in EXCHANGE_PASSWORD)
                         {
                             secure.AppendChar(c);
                         }
@@ -1099,11 +1078,8 @@ namespace ExchangeServerWebPart
                 {
                     if (EXCHANGE_USERNAME.Length > 0 && EXCHANGE_PASSWORD.Length > 0)
                     {
-                        string pass = EXCHANGE_PASSWORD;
                         SecureString secure = new SecureString();
-
-                        char[] datatable = pass.ToCharArray();
-                        foreach (char c in datatable)
+                        foreach (char c in EXCHANGE_PASSWORD)
                         {
                             secure.AppendChar(c);
                         }
@@ -1206,11 +1182,8 @@ namespace ExchangeServerWebPart
                 {
                     if (EXCHANGE_USERNAME.Length > 0 && EXCHANGE_PASSWORD.Length > 0)
                     {
-                        string pass = EXCHANGE_PASSWORD;
                         SecureString secure = new SecureString();
-
-                        char[] datatable = pass.ToCharArray();
-                        foreach (char c in datatable)
+                        foreach (char c in EXCHANGE_PASSWORD)
                         {
                             secure.AppendChar(c);
                         }
