@@ -790,7 +790,7 @@ namespace ExchangeServerWebPart
                                     {
                                         foreach (PSObject member in results)
                                         {
-                                            primarysmtpaddress = ((Object)(member.Properties["ExternalEmailAddress"].Value)).ToString();
+                                            primarysmtpaddress = member.Properties["ExternalEmailAddress"].Value.ToString();
 
                                             if (primarysmtpaddress.Contains(":"))
                                             {
@@ -801,7 +801,7 @@ namespace ExchangeServerWebPart
 
                                             isContactFound = true;
 
-                                            ExchangeServerHelper.LogSuccess("Contact found with Name" + ((Object)(member.Properties["Alias"].Value)).ToString() + "andEmail" + ((Object)(member.Properties["ExternalEmailAddress"].Value)).ToString()); 
+                                            ExchangeServerHelper.LogSuccess("Contact found with Name" + member.Properties["Alias"].Value.ToString() + "andEmail" + member.Properties["ExternalEmailAddress"].Value.ToString()); 
                                         }
                                     }
                                     else
