@@ -1298,15 +1298,15 @@ namespace ExchangeServerWebPart
                 }
                 if (EventLog.SourceExists(EVENT_LOG_SOURCE_NAME))
                 {
-                    EventLog applicationlLog = new EventLog(strLogType);
-                    applicationlLog.Source = EVENT_LOG_SOURCE_NAME;
+                    EventLog applicationLog = new EventLog(strLogType);
+                    applicationLog.Source = EVENT_LOG_SOURCE_NAME;
 
                     System.Text.StringBuilder logMessage = new System.Text.StringBuilder(100);
                     logMessage.Append("Samabetsrum: ");
                     logMessage.Append("\r\n");
                     logMessage.Append(error);
 
-                    applicationlLog.WriteEntry(logMessage.ToString(), EventLogEntryType.Error, 0);
+                    applicationLog.WriteEntry(logMessage.ToString(), EventLogEntryType.Error, 0);
                 }
             }
             catch
@@ -1325,15 +1325,15 @@ namespace ExchangeServerWebPart
                 }
                 if (EventLog.SourceExists(EVENT_LOG_SOURCE_NAME))
                 {
-                    EventLog applicationlLog = new EventLog(strLogType);
-                    applicationlLog.Source = EVENT_LOG_SOURCE_NAME;
+                    EventLog applicationLog = new EventLog(strLogType);
+                    applicationLog.Source = EVENT_LOG_SOURCE_NAME;
 
                     System.Text.StringBuilder logMessage = new System.Text.StringBuilder(100);
                     logMessage.Append("Samabetsrum: ");
                     logMessage.Append("\r\n");
                     logMessage.Append(information);
 
-                    applicationlLog.WriteEntry(logMessage.ToString(), EventLogEntryType.Information, 0);
+                    applicationLog.WriteEntry(logMessage.ToString(), EventLogEntryType.Information, 0);
                 }
             }
             catch
